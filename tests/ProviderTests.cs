@@ -15,7 +15,7 @@ public class ProviderTests
     <Volume name='mirrored' serial='2' mirror='master'/>
     <Volume name='threeway' serial='3' mirror='master' threeWay='true'/>
     <Volume name='slave' serial='4' mirror='slave'/>
-    <Volume name='ha' serial='5' ha='master'/>
+    <Volume name='ha' serial='5' ha='master' mirror='master'/>
     <Volume name='hamulti' serial='6' ha='master' multiSite='true'/>
     <Volume name='haslave' serial='7' ha='slave'/>
     <Volume name='olvm' serial='8' olvm='active' olvmRemote='XIV2'/>
