@@ -17,9 +17,7 @@ namespace xProvDotNet
             string Product = @"xProv HW VSS Provider";
             string Company = @"IBM Corporation";
 
-            string strRegPath = string.Format(@"Software\{0}\{1}", Company, Product);
-
-            return strRegPath;
+            return string.Format(@"Software\{0}\{1}", Company, Product);
         }
 
         private static readonly ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -97,8 +97,7 @@ namespace xProvDotNet
             // Create the snapshot
             string newSnapshotName = VSSNamePrefix + VSSSnapshotGUID;
             // SnapShot() called here refers to the XivVolume base class's SnapShot()
-            XivVolume snapShot = base.SnapShot(newSnapshotName);
-            return snapShot;
+            return base.SnapShot(newSnapshotName);
         }
 
 
@@ -108,8 +107,7 @@ namespace xProvDotNet
             // Create the snapshot
             string newSnapshotName = VSSNamePrefix + VSSSnapshotGUID;
             // SnapShotByCopy() called here refers to the XivVolume base class's SnapShotByCopy()
-            XivVolume snapShot = base.SnapShotByCopy(newSnapshotName);
-            return snapShot;
+            return base.SnapShotByCopy(newSnapshotName);
         }
 
         public XivVolume MirrorSnapShotCreate()
@@ -220,9 +218,8 @@ namespace xProvDotNet
             // get master machine id 
             string xivMachineID = Convert.ToString(Int32.Parse(pclient.MachineSerial.Substring(2, 5)), 16);
             XivVolume masterVol = new XivVolume(pclient, MasterVolume);
-            string tgtMachineNU = pclient.MachineSerial.Substring(0, 2) + xivMachineID.PadLeft(5, '0') +
+            return pclient.MachineSerial.Substring(0, 2) + xivMachineID.PadLeft(5, '0') +
                     masterVol.WWN.Substring(masterVol.WWN.Length - 4, 4);
-            return tgtMachineNU;
         }
     }
 }
